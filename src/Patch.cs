@@ -107,8 +107,7 @@ public class Patch : ISkyrim64Patch
 
         var appendedStates = source.Element("roots")!.Elements("state").ToList();
         // New state IDs continue after the current maximum, e.g. existing max 41 gives 42 and 43.
-        // An empty state list throws here.
-        var nextId = parent.states.Max(s => s.stateId) + 1;
+        var nextId = parent.states.Max(s => (int?)s.stateId) + 1 ?? 0;
         var idMap = new Dictionary<int, int>();
         foreach (var state in appendedStates) idMap.Add((int)state.Attribute("oldId")!, nextId++);
         var objects2 = source.Element("objects")!.Elements("hkobject").ToList();
@@ -144,7 +143,6 @@ public class Patch : ISkyrim64Patch
         // leaves the graph unchanged.
         foreach (var state in states) parent.states.Add(state);
         foreach (var transition in transitions) parent.wildcardTransitions.transitions.Add(transition);
-        // The counts in this text are fixed and do not follow the template's contents.
-        return $"added 2 paired states, 2 entry transitions; IDs {string.Join(",", idMap.Values)}";
+        return $"added {states.Count} paired states, {transitions.Count} entry transitions; IDs {string.Join(",", idMap.Values)}";
     }
 }
