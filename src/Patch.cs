@@ -110,8 +110,8 @@ public class Patch : ISkyrim64Patch
         var nextId = parent.states.Max(s => (int?)s.stateId) + 1 ?? 0;
         var idMap = new Dictionary<int, int>();
         foreach (var state in appendedStates) idMap.Add((int)state.Attribute("oldId")!, nextId++);
-        var objects2 = source.Element("objects")!.Elements("hkobject").ToList();
-        foreach (var node in objects2)
+        var templateObjects = source.Element("objects")!.Elements("hkobject").ToList();
+        foreach (var node in templateObjects)
         {
             var name = node.Elements("hkparam").FirstOrDefault(p => (string)p.Attribute("name")! == "name");
             // Prefixing keeps appended object names apart from existing ones; the two
@@ -128,8 +128,8 @@ public class Patch : ISkyrim64Patch
         var reader = new HavokXmlDeserializer();
         // All template objects are collected first so references between them resolve during
         // deserialization.
-        foreach (var node in objects2) reader.Collect((string)node.Attribute("name")!, node);
-        var states = appendedStates.Select(s => reader.DeserializeObject<hkbStateMachineStateInfo>(objects2.Single(n => (string)n.Attribute("name")! == (string)s.Attribute("ref")!))).ToList();
+        foreach (var node in templateObjects) reader.Collect((string)node.Attribute("name")!, node);
+        var states = appendedStates.Select(s => reader.DeserializeObject<hkbStateMachineStateInfo>(templateObjects.Single(n => (string)n.Attribute("name")! == (string)s.Attribute("ref")!))).ToList();
         var transitions = new List<hkbStateMachineTransitionInfo>();
         foreach (var transition in source.Element("transitions")!.Elements("hkobject"))
         {
