@@ -117,10 +117,10 @@ public class Patch : ISkyrim64Patch
             // Prefixing keeps appended object names apart from existing ones; the two
             // event-matching names stay unprefixed.
             if (name is not null && name.Value is not "DefeatPASleeper" and not "pa_DefeatPASleeper") name.Value = "DSSleeper_" + name.Value;
-            var ret = appendedStates.FirstOrDefault(s => (string)s.Attribute("ref")! == (string)node.Attribute("name")!);
+            var root = appendedStates.FirstOrDefault(s => (string)s.Attribute("ref")! == (string)node.Attribute("name")!);
             // State objects referenced by a root get their remapped ID so it matches the
             // transitions' targets.
-            if (ret is not null) { var state = node.Elements("hkparam").Single(p => (string)p.Attribute("name")! == "stateId"); state.Value = idMap[(int)ret.Attribute("oldId")!].ToString(); }
+            if (root is not null) { var state = node.Elements("hkparam").Single(p => (string)p.Attribute("name")! == "stateId"); state.Value = idMap[(int)root.Attribute("oldId")!].ToString(); }
             // The placeholder value marks an empty prefix in the template and is cleared before
             // deserializing.
             foreach (var prefix in node.Descendants("hkparam").Where(p => (string)p.Attribute("name")! == "SyncAnimPrefix" && p.Value == "␀")) prefix.Value = "";
